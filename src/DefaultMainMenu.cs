@@ -1,0 +1,71 @@
+using System;
+
+using System.Collections.Generic;
+
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Xamarin.Forms;
+using Xamarin.Essentials;
+
+
+using ProductionApp.Services;
+using ProductionApp.Pages;
+using ProductionApp.Methods;
+using RestSharp;
+
+using Acr.UserDialogs;
+using MvvmHelpers;
+
+using Xamarin.Forms.Xaml;
+
+namespace ProductionApp
+{
+    public class DefaultMainMenu
+    {
+        /// <summary>
+        /// Builds a fresh pair of items on each call, with click handlers bound to the given page.
+        /// </summary>
+        public static List<ToolbarItem> GetMenu(MyContentPage page)
+        {
+            List<ToolbarItem> items = new List<ToolbarItem>();
+
+            //----------------------------------------------------
+            ToolbarItem toolset = new ToolbarItem
+            {
+                Text = "Настройки",
+                Order = ToolbarItemOrder.Secondary,
+                Priority = 1000,
+                IconImageSource = "settings.png",
+            };
+            toolset.Clicked += async (s, e) =>
+            {
+                await page.Navigation.PushAsync(new SettingsPage());
+            };
+            //----------------------------------------------------
+            ToolbarItem tInv = new ToolbarItem
+            {
+                Text = "Синхронизировать данные",
+                Order = ToolbarItemOrder.Secondary,
+                Priority = 900,
+                IconImageSource = "sync.png",
+            };
+            tInv.Clicked += async (s, e) =>
+            {
+                // PushModalAsync completes once the sync page is shown, not when it is closed, so
+                // the refresh below can run while synchronization is still on screen.
+                await page.Navigation.PushModalAsync(new SyncPage());
+                // The handler captures the page passed to GetMenu, so the refresh goes to the page
+                // that built this menu.
+                if (page != null)
+                {
+                    await page.AfterSyncFinishedAsync();
+                }
+            };
+
+            items.Add(toolset);
+            items.Add(tInv);
+
+            return items;
+        }
+    }
+}

@@ -1,0 +1,8 @@
+using Xamarin.Forms;
+
+namespace ProductionApp
+{
+    public partial class IngredientsInspectionListPage : MyContentPage
+    {
+    }
+}

@@ -1,0 +1,30 @@
+using System.Runtime.CompilerServices;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace ProductionApp {
+    public partial class IngredientsInspectionListPage : global::ProductionApp.MyContentPage {
+
+        private DataTemplate CreateIngredientItemTemplate() {
+            return new DataTemplate(() => {
+                var nameLabel = new Label {
+                    VerticalTextAlignment = TextAlignment.Center,
+                    HorizontalOptions = LayoutOptions.FillAndExpand,
+                    FontSize = 20d,
+                    TextColor = Color.FromRgb(34, 34, 34),
+                    BackgroundColor = Color.WhiteSmoke
+                };
+                // Binding by name resolves against each row's item; an item without Name leaves
+                // the label empty.
+                nameLabel.SetBinding(Label.TextProperty, "Name");
+
+                // Height only takes effect when the list has uneven row heights enabled; otherwise
+                // the list's own row height applies.
+                return new ViewCell {
+                    Height = 30d,
+                    View = nameLabel
+                };
+            });
+        }
+    }
+}

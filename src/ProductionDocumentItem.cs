@@ -1,0 +1,95 @@
+using System;
+using System.ComponentModel;
+using ProductionApp.Helpers;
+using Xamarin.Forms;
+
+namespace ProductionApp
+{
+    /// <summary>
+    /// List entry for a production order that adds display-only fields; each setter goes through
+    /// SetProperty so bound views refresh.
+    /// </summary>
+    public class ProductionDocumentItem : ProductionDocument, INotifyPropertyChanged
+    {
+        private string _groupName;
+        private string _itemNmae;
+        private string _subTypeName;
+        private string _employeeName;
+        private bool _selected;
+        private Color? _statusColor;
+        private string _outsourceProductionText;
+        private Color? _outsourceProductionColor;
+        private string _timeInWork;
+
+        public ProductionDocumentItem()
+        {
+        }
+
+        public ProductionDocumentItem(ProductionDocument doc) : this()
+        {
+            // Must run before TimeInWork is computed, because StartTime is read from the copied
+            // values.
+            CloneHelper.Clone(doc, this);
+            // Computed once here and not refreshed later. "hh" is only the hours part of the span
+            // (0-23), so whole days are dropped: 26 h 30 min shows "02:30". A StartTime later than
+            // DateTime.Now shows with no minus sign.
+            TimeInWork = StartTime is null ? string.Empty : (DateTime.Now - StartTime)?.ToString("hh\\:mm");
+        }
+
+        public string GroupName
+        {
+            get => _groupName;
+            set => SetProperty(ref _groupName, value);
+        }
+
+        public string ItemName
+        {
+            get => _itemNmae;
+            set => SetProperty(ref _itemNmae, value);
+        }
+
+        public string SubTypeName
+        {
+            get => _subTypeName;
+            set => SetProperty(ref _subTypeName, value);
+        }
+
+        public string EmployeeName
+        {
+            get => _employeeName;
+            set => SetProperty(ref _employeeName, value);
+        }
+
+        public bool IsArticle => !IsSubProduct;
+
+        public bool Selected
+        {
+            get => _selected;
+            set => SetProperty(ref _selected, value);
+        }
+
+        public Color? StatusColor
+        {
+            get => _statusColor;
+            set => SetProperty(ref _statusColor, value);
+        }
+
+        public string OutsourceProductionText
+        {
+            get => _outsourceProductionText;
+            set => SetProperty(ref _outsourceProductionText, value);
+        }
+
+        public Color? OutsourceProductionColor
+        {
+            get => _outsourceProductionColor;
+            set => SetProperty(ref _outsourceProductionColor, value);
+        }
+
+        public string TimeInWork
+        {
+            get => _timeInWork;
+            set => SetProperty(ref _timeInWork, value);
+        }
+    }
+}
