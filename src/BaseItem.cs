@@ -1,6 +1,9 @@
 namespace ProductionApp
 {
 	using System;
+	using System.Collections.Generic;
+	using System.ComponentModel;
+	using System.Runtime.CompilerServices;
 	using PropertyChanged;
 	using LiteDB;
 
@@ -11,7 +14,7 @@ namespace ProductionApp
 	/// Назначение базового класса обеспечить общий функционал для всех объектов.
 	/// </remarks>
 	[AddINotifyPropertyChangedInterface]
-	public class BaseItem
+	public class BaseItem : INotifyPropertyChanged
 	{
 		/// <summary>
 		/// Конструктор.
@@ -66,5 +69,24 @@ namespace ProductionApp
 		/// Автор последних внесённых изменений. 
 		/// </summary>
 		public long LastEditorID { get; set; }
+
+		public event PropertyChangedEventHandler PropertyChanged;
+
+		protected void RaisePropertyChanged([CallerMemberName] string propertyName = null)
+		{
+			PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+		}
+
+		protected bool SetProperty<T>(ref T field, T value, [CallerMemberName] string propertyName = null)
+		{
+			if (EqualityComparer<T>.Default.Equals(field, value))
+			{
+				return false;
+			}
+
+			field = value;
+			RaisePropertyChanged(propertyName);
+			return true;
+		}
 	}
 }

@@ -93,10 +93,8 @@ namespace ProductionApp
 
             var result = Newtonsoft.Json.JsonConvert.DeserializeObject<T>(response.Content);
 
-            if (typeof(T) is IRequestResult)
+            if (result is IRequestResult requestResult)
             {
-                var requestResult = result as IRequestResult;
-
                 if (!string.IsNullOrEmpty(requestResult.Error))
                 {
                     throw new Exception(requestResult.Error);

@@ -8,9 +8,6 @@ using Xamarin.Forms;
 using Xamarin.Essentials;
 
 
-using ProductionApp.Services;
-using ProductionApp.Pages;
-using ProductionApp.Methods;
 using RestSharp;
 
 using Acr.UserDialogs;

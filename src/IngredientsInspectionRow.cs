@@ -66,5 +66,10 @@ namespace ProductionApp
 		public bool IsNotCompleted => !IsCompleted;
 
 		public event PropertyChangedEventHandler PropertyChanged;
+
+		protected void RaisePropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string propertyName = null)
+		{
+			PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+		}
 	}
 }

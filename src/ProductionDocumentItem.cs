@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel;
-using ProductionApp.Helpers;
 using Xamarin.Forms;
 
 namespace ProductionApp

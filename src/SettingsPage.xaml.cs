@@ -4,6 +4,7 @@ using System.IO;
 using System.Threading.Tasks;
 using Xamarin.Essentials;
 using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
 using Xamarin.Forms.PlatformConfiguration;
 using Acr.UserDialogs;
 using ProductionApp.ViewModel;

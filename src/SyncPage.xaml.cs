@@ -25,7 +25,7 @@ namespace ProductionApp
             await WaitAndExecute(10, async () =>
             {
                 // запустить синхронизацию данных
-                if (await SyncData.SyncAllData(this, IsApplicationStart)) // если всё успешно то закрыть это окно - но появится кнопка - закрыть
+                if (await ProductionApp.SyncData.SyncAllData(this, IsApplicationStart)) // если всё успешно то закрыть это окно - но появится кнопка - закрыть
                 {
                     BindingContextModalView.CloseSyncWindowButtonIsVisible = true;
                     Device.StartTimer(TimeSpan.FromSeconds(1), () => OnTimerTick());

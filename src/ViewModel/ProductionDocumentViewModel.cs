@@ -383,7 +383,7 @@ namespace ProductionApp.ViewModel
         /// The subtype is a base code plus a stage offset: +0 queue, +1 in work, +2 from showcase,
         /// with separate bases for subproducts and products.
         /// </summary>
-        internal static Guid SaveItem(ProductionDocumentItem documentItem, bool toWork, bool takeFromShowcase)
+        internal static Guid SaveItem(ProductionDocumentItem documentItem, bool toWork, bool takeFromShowcase = false)
         {
             ProductionDocument newDocument = documentItem;
 

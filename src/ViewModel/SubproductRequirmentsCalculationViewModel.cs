@@ -6,6 +6,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
 using Xamarin.Forms;
+using SubproductRequirmentsCalculation = ProductionApp.Data.MetaData.SubproductRequirmentsCalculation;
 
 namespace ProductionApp.ViewModel
 {

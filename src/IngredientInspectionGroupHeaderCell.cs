@@ -1,12 +1,9 @@
-using System.Runtime.CompilerServices;
 using Xamarin.Forms;
-using Xamarin.Forms.Xaml;
 
 namespace ProductionApp {
-    public partial class IngredientsInspectionListPage : global::ProductionApp.MyContentPage {
+    public class IngredientInspectionGroupHeaderCell : ViewCell {
 
-        private DataTemplate CreateIngredientItemTemplate() {
-            return new DataTemplate(() => {
+        public IngredientInspectionGroupHeaderCell() {
                 var nameLabel = new Label {
                     VerticalTextAlignment = TextAlignment.Center,
                     HorizontalOptions = LayoutOptions.FillAndExpand,
@@ -20,11 +17,8 @@ namespace ProductionApp {
 
                 // Height only takes effect when the list has uneven row heights enabled; otherwise
                 // the list's own row height applies.
-                return new ViewCell {
-                    Height = 30d,
-                    View = nameLabel
-                };
-            });
+                Height = 30d;
+                View = nameLabel;
         }
     }
 }

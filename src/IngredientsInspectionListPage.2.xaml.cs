@@ -1,8 +1,0 @@
-using Xamarin.Forms;
-
-namespace ProductionApp
-{
-    public partial class IngredientsInspectionListPage : MyContentPage
-    {
-    }
-}
