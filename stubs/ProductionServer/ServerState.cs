@@ -146,7 +146,7 @@ namespace ProductionServer
                     Sorting = seed.Sorting,
                     Priority = seed.Priority,
                     Quantity = seed.Quantity,
-                    ProductionQuantity = seed.ProductionQuantity,
+                    ProductionQuantity = seed.ProductionQuantity ?? seed.Quantity,
                     OutputQuantity = started ? seed.ProductionQuantity ?? seed.Quantity : (decimal?)null,
                     StartTime = seed.StartMinutesAgo == null ? (DateTime?)null : now.AddMinutes(-seed.StartMinutesAgo.Value),
                     EndTime = seed.EndMinutesAgo == null ? (DateTime?)null : now.AddMinutes(-seed.EndMinutesAgo.Value),
