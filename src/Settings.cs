@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Text;
 using Newtonsoft.Json;
 using PropertyChanged;
 
@@ -46,7 +45,7 @@ namespace ProductionApp
 
         public void Save()
         {
-            File.WriteAllText(App.SettingsPath, JsonConvert.SerializeObject(this), Encoding.UTF8);
+            File.WriteAllText(App.SettingsPath, JsonConvert.SerializeObject(this));
         }
     }
 }
