@@ -212,6 +212,9 @@ namespace FormsHost
             });
         }
 
+        /// <summary>Waits until the app is idle, as after a command.</summary>
+        public void WaitIdle() => WaitIdle(0);
+
         void WaitIdle(int baseOps)
         {
             var clock = Stopwatch.StartNew();
