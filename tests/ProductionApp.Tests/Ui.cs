@@ -65,18 +65,18 @@ namespace ProductionApp.Tests
 
         /// <summary>
         /// The number of the first item of that kind (Button, tool, row, Entry, ImageButton) whose text
-        /// starts with the given one.
+        /// holds the given one, after the first line that holds the text given as after.
         /// </summary>
-        public int Number(string kind, string text)
+        public int Number(string kind, string text, string after = "")
         {
-            var match = Screen.Split('\n')
+            var match = Screen.Substring(Screen.IndexOf(after, StringComparison.Ordinal)).Split('\n')
                 .Select(line => Regex.Match(line, @"^\s*\[(\d+)\] " + Regex.Escape(kind) + @": (.*)$"))
-                .FirstOrDefault(m => m.Success && m.Groups[2].Value.StartsWith(text, StringComparison.Ordinal));
+                .FirstOrDefault(m => m.Success && m.Groups[2].Value.Contains(text, StringComparison.Ordinal));
             Assert.True(match != null, $"no {kind} '{text}' on the screen:\n{Screen}");
             return int.Parse(match.Groups[1].Value);
         }
 
-        public string Tap(string text, string kind = "Button") => Command($"tap {Number(kind, text)}");
+        public string Tap(string text, string kind = "Button", string after = "") => Command($"tap {Number(kind, text, after)}");
 
         public string Row(string text) => Command($"row {Number("row", text)}");
 
