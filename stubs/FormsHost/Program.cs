@@ -1,5 +1,5 @@
 // Stand-in for the device's Xamarin.Forms platform (headless, text screen): starts the app on a
-// machine without a phone and reads one command a line from stdin (see README-section.md).
+// machine without a phone and reads one command a line from stdin (see README.md).
 using System;
 using System.Text;
 
