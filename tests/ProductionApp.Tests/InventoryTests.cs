@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Xamarin.Forms;
 using Xunit;
 
 namespace ProductionApp.Tests
@@ -52,18 +53,22 @@ namespace ProductionApp.Tests
             ui.Tap("5");
             ui.Tap("undo36", "ImageButton");
             Assert.DoesNotContain("row: Молоко | 5", ui.Screen);
+            ui.Tap("3");
+            ui.Row("Творог");
+            Assert.Equal(2, App.Database.GetIngredientsInspectionRows().Count);
 
             var calls = 0;
             ui.Server.Log = line => calls++;
             ui.Tap("Завершенные", "tool");
-            Assert.Equal(new[] { "Мука" }, ui.Screen.Split('\n').Where(l => l.Contains("] row: ")).Select(l => l.Split(": ")[1].Split(" |")[0]));
+            Assert.Equal(new[] { "Мука", "Молоко" }, ui.Screen.Split('\n').Where(l => l.Contains("] row: ")).Select(l => l.Split(": ")[1].Split(" |")[0]));
             ui.Tap("К пересчету", "tool");
             Assert.DoesNotContain("Мука", ui.Screen);
-            Assert.Contains("Молоко", ui.Screen);
+            Assert.Contains("Творог", ui.Screen);
             Assert.Equal(0, calls);
 
             ui.Tap("Обновить");
-            Assert.Equal(42m, ui.Server.State.Inspections.Single().Rows.Single(x => x.IngredientName == "Мука").QuantityFact);
+            var rows = ui.Server.State.Inspections.Single().Rows;
+            Assert.Equal((42m, 3m), (rows.Single(x => x.IngredientName == "Мука").QuantityFact.Value, rows.Single(x => x.IngredientName == "Молоко").QuantityFact.Value));
             Assert.Empty(App.Database.GetIngredientsInspectionRows());
         }
 
@@ -81,6 +86,17 @@ namespace ProductionApp.Tests
             Assert.Equal(7m, ui.Server.State.Ingredients.Single(x => x.Name == "Мука").Stock);
             Assert.Contains("(no rows)", ui.Screen);
             Assert.Contains("Button: Начать пересчет", ui.Screen);
+        }
+
+        [Fact]
+        public void FactColour_IsRedOnlyBeyond20PercentOfStock()
+        {
+            Color Colour(decimal? fact) => new IngredientsInspectionRowItem { QuantityStock = 10, QuantityFact = fact }.QuantityFactBackgroundColor;
+
+            Assert.Equal(Color.FromHex("FFB3B3"), Colour(7.5m));
+            Assert.Equal(Color.FromHex("FFB3B3"), Colour(12.5m));
+            Assert.NotEqual(Color.FromHex("FFB3B3"), Colour(8.5m));
+            Assert.NotEqual(Color.FromHex("FFB3B3"), Colour(null));
         }
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using ProductionApp.Data.MetaData;
 using ProductionApp.ViewModel;
+using Xamarin.Forms;
 using Xunit;
 
 namespace ProductionApp.Tests
@@ -14,6 +15,8 @@ namespace ProductionApp.Tests
             using var ui = Ui.Start();
             ui.WaitFor("Борщ");
             Assert.Contains("Последняя синхронизация данных: ", ui.Screen);
+            Assert.Equal(Color.FromRgb(227, 255, 234), ui.Host.Run(() =>
+                ((ProductionDocumentViewModel)((NavigationPage)Application.Current.MainPage).CurrentPage.BindingContext).SyncStatusColor));
             Assert.Equal(ui.Server.State.Articles.Select(x => x.Name).OrderBy(x => x), App.Database.Articles.Values.Select(x => x.Name).OrderBy(x => x));
             Assert.Equal(ui.Server.State.Employees.Count, App.Database.Employees.Count);
             Assert.All(App.Database.GetProductionDocuments(), x => Assert.Equal(DateTime.Today, x.ProductionDate));
