@@ -95,6 +95,7 @@ namespace ProductionApp
                     Database.Database.Commit();
                     Database.Database.Rebuild();
                     Database.Database.Dispose();
+                    database = null;
 
                     Settings.LastSync = null;
                     Settings.Save();

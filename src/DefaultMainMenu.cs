@@ -49,7 +49,9 @@ namespace ProductionApp
             tInv.Clicked += async (s, e) =>
             {
                 // PushModalAsync completes once the sync page is shown, not when it is closed, so
-                // the refresh below can run while synchronization is still on screen.
+                // the sync is marked as running first: the refresh below then leaves the documents
+                // to load when the sync page sends SyncFinished.
+                page.IsSyncing = true;
                 await page.Navigation.PushModalAsync(new SyncPage());
                 // The handler captures the page passed to GetMenu, so the refresh goes to the page
                 // that built this menu.

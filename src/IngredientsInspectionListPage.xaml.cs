@@ -7,6 +7,7 @@ namespace ProductionApp
     public partial class IngredientsInspectionListPage : MyContentPage
     {
         private ContentPage removePage;
+        private bool isShown;
 
         public ContentPage RemovePage
         {
@@ -36,15 +37,18 @@ namespace ProductionApp
         protected override async void OnAppearing()
         {
             base.OnAppearing();
-            // The list is loaded before the filter is reset to 0 (all items), then the timer
-            // starts; the timer is stopped again on disappearing.
-            await BindingContextModalView.LoadDocuments(false);
+            isShown = true;
+            // The filter is reset to 0 (all items) before the list is loaded, then the timer
+            // starts unless the page was left during the load; it is stopped on disappearing.
             BindingContextModalView.ShowAllItems = 0;
-            BindingContextModalView.StartBackgroundTaskTimer();
+            await BindingContextModalView.LoadDocuments(false);
+            if (isShown)
+                BindingContextModalView.StartBackgroundTaskTimer();
         }
 
         protected override void OnDisappearing()
         {
+            isShown = false;
             BindingContextModalView.FinishBackgroundTaskTimer();
             base.OnDisappearing();
         }

@@ -29,10 +29,10 @@ namespace ProductionApp
             // Must run before TimeInWork is computed, because StartTime is read from the copied
             // values.
             CloneHelper.Clone(doc, this);
-            // Computed once here and not refreshed later. "hh" is only the hours part of the span
-            // (0-23), so whole days are dropped: 26 h 30 min shows "02:30". A StartTime later than
-            // DateTime.Now shows with no minus sign.
-            TimeInWork = StartTime is null ? string.Empty : (DateTime.Now - StartTime)?.ToString("hh\\:mm");
+            // Computed once here and not refreshed later. The hours are the whole span's, so
+            // 26 h 30 min shows "26:30", and a StartTime later than DateTime.Now shows "-00:05".
+            var timeInWork = DateTime.Now - StartTime;
+            TimeInWork = timeInWork is null ? string.Empty : $"{(timeInWork < TimeSpan.Zero ? "-" : "")}{(long)timeInWork.Value.Duration().TotalHours:00}:{timeInWork.Value.Duration():mm}";
         }
 
         public string GroupName

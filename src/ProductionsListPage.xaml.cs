@@ -128,7 +128,7 @@ namespace ProductionApp
         /// </summary>
         public override async Task SyncStartedAsync()
         {
-            await base.AfterSyncFinishedAsync();
+            await base.SyncStartedAsync();
 
             BindingContextModalView.IsBusy = IsSyncing;
             BindingContextModalView.LastSyncInfo = "Синхронизация...";
@@ -229,11 +229,12 @@ namespace ProductionApp
             };
             var result = await UserDialogs.Instance.PromptAsync(cfg);
 
-            if (!result.Ok)
+            // A value that is not a number leaves the task in work.
+            if (!result.Ok || !decimal.TryParse(result.Value, out var outputQuantity))
                 return;
 
             // The entered number replaces the output quantity before the task is finished.
-            item.OutputQuantity = Convert.ToDecimal(result.Value);
+            item.OutputQuantity = outputQuantity;
 
             // Не вызываем метод ProductionDocumentViewModel.FinishDocument, так как у него не хватает параметра  item.OutputQuantity = Convert.ToDecimal(doc.Input);
             item.EndTime = item.UpdateDate = DateTime.Now;

@@ -64,13 +64,14 @@ namespace ProductionApp
 
         protected override void OnAppearing() {
             base.OnAppearing();
-            // This runs on every appearance, and the groups collection is never cleared, so
-            // returning to this page appends the semi-finished entry and all groups again.
+            // This runs on every appearance; LoadGroups clears the groups first, so returning to
+            // this page lists each group once.
             LoadGroups();
         }
 
         private void LoadGroups() {
             List<ArticleGroup> groups = App.Database.GetArticleGroups();
+            ArticleGroups.Clear();
 
             // The group with ID -1 stands for semi-finished goods; selecting it lists ingredients
             // instead of articles, and the article handler checks the same value to set
@@ -111,11 +112,8 @@ namespace ProductionApp
                 DocumentItem.ItemID = item.ID;
                 DocumentItem.ItemName = item.Name;
 
-                if (item.GroupID == -1) {
-                    // IsSubProduct is only ever set to true here; choosing a normal article leaves
-                    // any earlier value unchanged.
-                    DocumentItem.IsSubProduct = true;
-                }
+                // Choosing a normal article after a semi-finished one clears IsSubProduct again.
+                DocumentItem.IsSubProduct = item.GroupID == -1;
 
                 // The page is popped before the message is sent, so subscribers receive the item
                 // only after this screen has closed.

@@ -73,8 +73,9 @@ namespace ProductionApp
 
         private async Task LoadEmployees()
         {
-            // OnAppearing runs again each time the page is shown, and the list is never cleared,
-            // so a page that reappears adds every employee a second time.
+            // OnAppearing runs again each time the page is shown, so the list is cleared first
+            // and a page that reappears lists every employee once.
+            Employees.Clear();
             App.Database.Employees.Values.ToList().ForEach(x =>
             {
                 Employees.Add(new EmployeeItem(x));

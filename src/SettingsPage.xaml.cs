@@ -183,7 +183,10 @@ namespace ProductionApp
             // Clearing App.Settings before leaving makes edits made here not kept as the current
             // settings.
             App.Settings = null;
-            await Navigation.PopAsync();
+            if (IsModal)
+                await Navigation.PopModalAsync();
+            else
+                await Navigation.PopAsync();
         }
 
         private void OnDeleteDB(object sender, EventArgs e)

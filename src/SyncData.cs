@@ -115,24 +115,17 @@ namespace ProductionApp
 
         /// <summary>
         /// Sends the counted rows kept in the local database and deletes those the service stored;
-        /// an error is kept as an offline client log and the rows wait for the next upload.
+        /// on an error the rows stay for the next upload.
         /// </summary>
         public static async Task UploadIngredientsInspectionRows()
         {
-            try
-            {
-                var rows = App.Database.GetIngredientsInspectionRows();
-                if (!rows.Any())
-                    return;
+            var rows = App.Database.GetIngredientsInspectionRows();
+            if (!rows.Any())
+                return;
 
-                var saved = await DataLoader.SaveIngredientsInspection(rows.ToArray());
-                App.Database.DeleteIngredientsInspection(rows
-                    .Where(r => saved.Any(s => s.DocumentID == r.DocumentID && s.IngredientID == r.IngredientID)).ToList());
-            }
-            catch (Exception ex)
-            {
-                App.Database.AddLog(ex.Message, ex.StackTrace, true);
-            }
+            var saved = await DataLoader.SaveIngredientsInspection(rows.ToArray());
+            App.Database.DeleteIngredientsInspection(rows
+                .Where(r => saved.Any(s => s.DocumentID == r.DocumentID && s.IngredientID == r.IngredientID)).ToList());
         }
 
         public static async Task<bool> StartIngredientInspection()

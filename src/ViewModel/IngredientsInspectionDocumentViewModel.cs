@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
+using Acr.UserDialogs;
 using MvvmHelpers;
 using MvvmHelpers.Commands;
 using Xamarin.Forms;
@@ -403,7 +404,16 @@ namespace ProductionApp.ViewModel
                     return;
                 }
 
-                await SyncData.UploadIngredientsInspectionRows();
+                // An exception must not leave this callback; a failed upload is kept as an error
+                // log and its rows wait in the local database for the next upload.
+                try
+                {
+                    await SyncData.UploadIngredientsInspectionRows();
+                }
+                catch (Exception e)
+                {
+                    App.Database.AddLog(e.Message, e.StackTrace, true);
+                }
             }, null, 0, 30000);
         }
 
@@ -428,12 +438,13 @@ namespace ProductionApp.ViewModel
                     return;
                 }
 
-                // LoadDocuments sets InspectionStarted from the stock quantities. It is then set
-                // to true explicitly, and must be true before StartBackgroundTaskTimer, which
+                // The filter is reset before loading, so the list shows all rows as its caption
+                // says. LoadDocuments sets InspectionStarted from the stock quantities. It is then
+                // set to true explicitly, and must be true before StartBackgroundTaskTimer, which
                 // returns early otherwise.
+                ShowAllItems = 0;
                 await LoadDocuments(false);
                 InspectionStarted = true;
-                ShowAllItems = 0;
                 StartBackgroundTaskTimer();
             }
             catch (Exception e)
@@ -489,16 +500,17 @@ namespace ProductionApp.ViewModel
                 // reach the server.
                 await SyncData.UploadIngredientsInspectionRows();
                 await SyncData.CloseIngredientInspection();
+                ShowAllItems = 0;
                 await LoadDocuments(false);
                 InspectionStarted = false;
-                ShowAllItems = 0;
                 // The timer is stopped after closing, so uploads keep running if the close throws.
-                // The exception is only written to the console.
+                // The user is then shown the exception's message.
                 FinishBackgroundTaskTimer();
             }
             catch (Exception e)
             {
                 Console.Out.WriteLine(e);
+                UserDialogs.Instance.Toast(e.Message);
             }
             finally
             {

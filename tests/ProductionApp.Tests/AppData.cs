@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Reflection;
 using System.Runtime.CompilerServices;
 using ProductionApp;
 using Xunit;
@@ -25,16 +24,6 @@ namespace ProductionApp.Tests
 
         public static void Reset()
         {
-            try
-            {
-                App.Database.Database.GetCollectionNames();
-            }
-            catch (ObjectDisposedException)
-            {
-                // "Удалить БД" disposes the database, after which the app is meant to close.
-                typeof(App).GetField("database", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
-            }
-
             foreach (var name in App.Database.Database.GetCollectionNames())
             {
                 App.Database.Database.GetCollection(name).DeleteAll();

@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Threading;
+using ProductionApp.ViewModel;
 using Xamarin.Forms;
 using Xunit;
 
@@ -23,7 +25,12 @@ namespace ProductionApp.Tests
         [Fact]
         public void Start_OpensAnInspection_WithRowsGroupedSemiFinishedFirst()
         {
-            using var ui = StartInventory();
+            using var ui = Ui.Start("key-second", DateTime.Today.AddDays(1));
+            ui.WaitFor("Последняя синхронизация данных");
+            ui.Tap("Инвентаризация");
+            ui.Tap("Завершенные", "tool");
+            ui.Tap("Начать пересчет");
+            ui.Command("ok");
 
             var inspection = ui.Server.State.Inspections.Single(x => !x.Closed);
             Assert.Equal(2, inspection.SalePointID);
@@ -34,6 +41,7 @@ namespace ProductionApp.Tests
             Assert.DoesNotContain("П/Ф", groups[2]);
             Assert.Equal(inspection.Rows.Count, ui.Screen.Split('\n').Count(l => l.Contains("] row: ")));
             Assert.Contains("Button: Завершить пересчет", ui.Screen);
+            Assert.Contains("tool: [Все]", ui.Screen);
         }
 
         [Fact]
@@ -70,6 +78,21 @@ namespace ProductionApp.Tests
             var rows = ui.Server.State.Inspections.Single().Rows;
             Assert.Equal((42m, 3m), (rows.Single(x => x.IngredientName == "Мука").QuantityFact.Value, rows.Single(x => x.IngredientName == "Молоко").QuantityFact.Value));
             Assert.Empty(App.Database.GetIngredientsInspectionRows());
+        }
+
+        [Fact]
+        public void FailedBackgroundUpload_KeepsTheCountForTheNextOne()
+        {
+            using var ui = StartInventory();
+            ui.Row("Мука");
+            ui.Tap("7");
+            ui.Tap("check1", "ImageButton");
+            ui.Server.Stop();
+
+            var timer = ui.Host.Run(() => ((IngredientsInspectionDocumentViewModel)((NavigationPage)Application.Current.MainPage).CurrentPage.BindingContext).TimerBackgroundTask);
+            timer.Change(0, 30000);
+            Assert.True(SpinWait.SpinUntil(() => App.Database.GetLogs().Any(x => x.IsError), 10000));
+            Assert.Single(App.Database.GetIngredientsInspectionRows());
         }
 
         [Fact]

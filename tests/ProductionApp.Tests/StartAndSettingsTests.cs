@@ -107,8 +107,7 @@ namespace ProductionApp.Tests
             ui.Tap("Удалить БД");
 
             Assert.Null(SavedSettings().LastSync);
-            using var reopened = new LiteDB.LiteDatabase(App.DBPath);
-            Assert.All(reopened.GetCollectionNames(), name => Assert.Equal(0, reopened.GetCollection(name).Count()));
+            Assert.All(App.Database.Database.GetCollectionNames(), name => Assert.Equal(0, App.Database.Database.GetCollection(name).Count()));
         }
     }
 }

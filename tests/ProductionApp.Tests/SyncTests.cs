@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading;
 using ProductionApp.Data.MetaData;
 using ProductionApp.ViewModel;
 using Xamarin.Forms;
@@ -23,7 +24,14 @@ namespace ProductionApp.Tests
 
             var guid = ui.Host.Run(() => ProductionDocumentViewModel.SaveItem(
                 new ProductionDocumentItem { ItemID = 102, Quantity = 2, ProductionQuantity = 2, ProductionDate = DateTime.Today }, false));
+            using var documentsAsked = new ManualResetEventSlim();
+            ui.Server.Log = line => { if (line.StartsWith("GetProductionDocuments")) documentsAsked.Wait(); };
+            ui.Host.BusyTimeoutMs = 1000;
             ui.Tap("Синхронизировать данные", "tool");
+            // While the sync runs, the tasks page does not reload the documents it had.
+            Assert.True(ui.Host.Run(() => ((ProductionDocumentViewModel)((NavigationPage)Application.Current.MainPage).CurrentPage.BindingContext).NeedUpdateDocs));
+            documentsAsked.Set();
+            ui.Host.BusyTimeoutMs = 10000;
             ui.WaitFor("Закрыть (1)");
             ui.WaitFor("=== Задания ===");
 

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Xamarin.Forms;
 using Xunit;
 
 namespace ProductionApp.Tests
@@ -20,6 +21,16 @@ namespace ProductionApp.Tests
         static ProductionDocument Stored(string name) => App.Database.GetProductionDocuments()
             .Single(x => (x.IsSubProduct ? App.Database.Ingredients[x.ItemID].Name : App.Database.Articles[x.ItemID].Name) == name);
 
+        /// <summary>
+        /// Another page is shown over the top one and closed, so the top page appears again.
+        /// </summary>
+        static void ShowAgain(Ui ui)
+        {
+            ui.Host.Run(() => { Application.Current.MainPage.Navigation.PushAsync(new ContentPage()); }).Wait();
+            ui.Host.WaitIdle();
+            ui.Command("back");
+        }
+
         static string InWorkList(Ui ui) => ui.Screen.Substring(ui.Screen.IndexOf("Label: В работе", StringComparison.Ordinal));
 
         [Fact]
@@ -29,9 +40,15 @@ namespace ProductionApp.Tests
             ui.Tap("Добавить новый документ", "tool");
             Assert.StartsWith("=== Выбор продукта ===", ui.Screen);
             Assert.Contains("[1] row: Полуфабрикаты", ui.Screen);
+            ShowAgain(ui);
+            Assert.Single(ui.Screen.Split('\n'), l => l.EndsWith("row: Полуфабрикаты"));
+            ui.Row("Полуфабрикаты");
+            ui.Row("Тесто для блинов");
+            Assert.StartsWith("=== Редактирование документа задания ===", ui.Screen);
+            ui.Tap("...");
             ui.Row("Супы");
             ui.Row("Солянка");
-            Assert.StartsWith("=== Редактирование документа задания ===", ui.Screen);
+            Assert.Contains("Label: Солянка", ui.Screen);
 
             ui.Type("Количество", "0");
             Assert.Contains("Количество указано не задано", ui.Tap("в очередь"));
@@ -53,6 +70,8 @@ namespace ProductionApp.Tests
             ui.Row("Борщ");
             ui.Tap("В работу");
             Assert.StartsWith("=== Выбор сотрудника ===", ui.Screen);
+            ShowAgain(ui);
+            Assert.Single(ui.Screen.Split('\n'), l => l.Contains("row: Ким Дмитрий"));
             ui.Row("Ким Дмитрий");
 
             Assert.Contains("| Борщ | 10", InWorkList(ui));
@@ -82,6 +101,9 @@ namespace ProductionApp.Tests
             ui.Row("Пирожок с капустой");
             Assert.Contains("--- prompt", ui.Tap("Завершить"));
             ui.Command("cancel");
+            Assert.Contains("Пирожок с капустой", InWorkList(ui));
+            ui.Tap("Завершить");
+            ui.Command("answer");
             Assert.Contains("Пирожок с капустой", InWorkList(ui));
 
             ui.Tap("Завершить");
