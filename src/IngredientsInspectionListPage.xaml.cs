@@ -41,7 +41,14 @@ namespace ProductionApp
             // The filter is reset to 0 (all items) before the list is loaded, then the timer
             // starts unless the page was left during the load; it is stopped on disappearing.
             BindingContextModalView.ShowAllItems = 0;
-            await BindingContextModalView.LoadDocuments(false);
+            try
+            {
+                await BindingContextModalView.LoadDocuments(false);
+            }
+            catch (Exception ex)
+            {
+                await DisplayAlert("Ошибка", ex.Message, "Ок");
+            }
             if (isShown)
                 BindingContextModalView.StartBackgroundTaskTimer();
         }

@@ -81,7 +81,7 @@ namespace ProductionApp.Tests
         }
 
         [Fact]
-        public void FailedBackgroundUpload_KeepsTheCountForTheNextOne()
+        public void ServerDown_UploadKeepsTheCount_AndOpeningShowsTheError()
         {
             using var ui = StartInventory();
             ui.Row("Мука");
@@ -93,6 +93,9 @@ namespace ProductionApp.Tests
             timer.Change(0, 30000);
             Assert.True(SpinWait.SpinUntil(() => App.Database.GetLogs().Any(x => x.IsError), 10000));
             Assert.Single(App.Database.GetIngredientsInspectionRows());
+
+            ui.Command("back");
+            Assert.Contains("--- alert: Ошибка", ui.Tap("Инвентаризация"));
         }
 
         [Fact]
