@@ -48,11 +48,10 @@ namespace ProductionApp
             };
             tInv.Clicked += async (s, e) =>
             {
-                // PushModalAsync completes once the sync page is shown, not when it is closed, so
-                // the sync is marked as running first: the refresh below then leaves the documents
-                // to load when the sync page sends SyncFinished.
-                page.IsSyncing = true;
-                await page.Navigation.PushModalAsync(new SyncPage());
+                // SyncData marks the sync as running and shows the sync page without waiting for
+                // it to close, so the refresh below leaves the documents to load when the sync
+                // page sends SyncFinished.
+                page.SyncData(false);
                 // The handler captures the page passed to GetMenu, so the refresh goes to the page
                 // that built this menu.
                 if (page != null)

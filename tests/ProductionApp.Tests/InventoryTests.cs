@@ -89,8 +89,7 @@ namespace ProductionApp.Tests
             ui.Tap("check1", "ImageButton");
             ui.Server.Stop();
 
-            var timer = ui.Host.Run(() => ((IngredientsInspectionDocumentViewModel)((NavigationPage)Application.Current.MainPage).CurrentPage.BindingContext).TimerBackgroundTask);
-            timer.Change(0, 30000);
+            ui.PageModel<IngredientsInspectionDocumentViewModel>().TimerBackgroundTask.Change(0, 30000);
             Assert.True(SpinWait.SpinUntil(() => App.Database.GetLogs().Any(x => x.IsError), 10000));
             Assert.Single(App.Database.GetIngredientsInspectionRows());
 

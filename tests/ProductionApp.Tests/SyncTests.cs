@@ -16,8 +16,7 @@ namespace ProductionApp.Tests
             using var ui = Ui.Start();
             ui.WaitFor("Борщ");
             Assert.Contains("Последняя синхронизация данных: ", ui.Screen);
-            Assert.Equal(Color.FromRgb(227, 255, 234), ui.Host.Run(() =>
-                ((ProductionDocumentViewModel)((NavigationPage)Application.Current.MainPage).CurrentPage.BindingContext).SyncStatusColor));
+            Assert.Equal(Color.FromRgb(227, 255, 234), ui.PageModel<ProductionDocumentViewModel>().SyncStatusColor);
             Assert.Equal(ui.Server.State.Articles.Select(x => x.Name).OrderBy(x => x), App.Database.Articles.Values.Select(x => x.Name).OrderBy(x => x));
             Assert.Equal(ui.Server.State.Employees.Count, App.Database.Employees.Count);
             Assert.All(App.Database.GetProductionDocuments(), x => Assert.Equal(DateTime.Today, x.ProductionDate));
@@ -29,7 +28,7 @@ namespace ProductionApp.Tests
             ui.Host.BusyTimeoutMs = 1000;
             ui.Tap("Синхронизировать данные", "tool");
             // While the sync runs, the tasks page does not reload the documents it had.
-            Assert.True(ui.Host.Run(() => ((ProductionDocumentViewModel)((NavigationPage)Application.Current.MainPage).CurrentPage.BindingContext).NeedUpdateDocs));
+            Assert.True(ui.PageModel<ProductionDocumentViewModel>().NeedUpdateDocs);
             documentsAsked.Set();
             ui.Host.BusyTimeoutMs = 10000;
             ui.WaitFor("Закрыть (1)");

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using FormsHost;
 using ProductionServer;
+using Xamarin.Forms;
 using Xunit;
 
 namespace ProductionApp.Tests
@@ -52,6 +53,11 @@ namespace ProductionApp.Tests
         }
 
         public string Screen => Host.Screen;
+
+        /// <summary>
+        /// The binding context of the navigation page's current page, read on the main thread.
+        /// </summary>
+        public T PageModel<T>() => Host.Run(() => (T)((NavigationPage)Application.Current.MainPage).CurrentPage.BindingContext);
 
         /// <summary>
         /// Waits for the text on the screen, then until the app is idle.
