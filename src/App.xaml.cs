@@ -18,9 +18,9 @@ namespace ProductionApp
         {
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 
-            var acsentColorResource = new Color(236.0 / 255.0, 184.0 / 255.0, 113.0 / 255.0);
+            var accentColorResource = new Color(236.0 / 255.0, 184.0 / 255.0, 113.0 / 255.0);
             Resources = new ResourceDictionary();
-            Resources.Add("primaryOrange", acsentColorResource);
+            Resources.Add("primaryOrange", accentColorResource);
 
             VersionNumber = Xamarin.Essentials.AppInfo.VersionString;
             BuildNumber = Convert.ToInt64(Xamarin.Essentials.AppInfo.BuildString);

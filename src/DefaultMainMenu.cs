@@ -27,26 +27,26 @@ namespace ProductionApp
             List<ToolbarItem> items = new List<ToolbarItem>();
 
             //----------------------------------------------------
-            ToolbarItem toolset = new ToolbarItem
+            ToolbarItem settingsItem = new ToolbarItem
             {
                 Text = "Настройки",
                 Order = ToolbarItemOrder.Secondary,
                 Priority = 1000,
                 IconImageSource = "settings.png",
             };
-            toolset.Clicked += async (s, e) =>
+            settingsItem.Clicked += async (s, e) =>
             {
                 await page.Navigation.PushAsync(new SettingsPage());
             };
             //----------------------------------------------------
-            ToolbarItem tInv = new ToolbarItem
+            ToolbarItem syncItem = new ToolbarItem
             {
                 Text = "Синхронизировать данные",
                 Order = ToolbarItemOrder.Secondary,
                 Priority = 900,
                 IconImageSource = "sync.png",
             };
-            tInv.Clicked += async (s, e) =>
+            syncItem.Clicked += async (s, e) =>
             {
                 // SyncData marks the sync as running and shows the sync page without waiting for
                 // it to close, so the refresh below leaves the documents to load when the sync
@@ -60,8 +60,8 @@ namespace ProductionApp
                 }
             };
 
-            items.Add(toolset);
-            items.Add(tInv);
+            items.Add(settingsItem);
+            items.Add(syncItem);
 
             return items;
         }

@@ -119,7 +119,7 @@ namespace ProductionApp
                 return;
             }
 
-            var quantity = BindingContextModalView.Selectedtem.QuantityFact;
+            var quantity = BindingContextModalView.SelectedItem.QuantityFact;
             if (quantity != null && quantity > 0)
             {
                 // Drops the last digit of the counted quantity, so 125 becomes 12 and 7 becomes 0;
@@ -151,7 +151,7 @@ namespace ProductionApp
             if (BindingContextModalView.HasSelectedItem)
             {
                 // Restores the quantity held before this edit, which may be null.
-                BindingContextModalView.SetSelectedItemQuantity(BindingContextModalView.Selectedtem.PreviousQuantityFact);
+                BindingContextModalView.SetSelectedItemQuantity(BindingContextModalView.SelectedItem.PreviousQuantityFact);
             }
         }
 

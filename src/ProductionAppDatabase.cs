@@ -289,11 +289,11 @@ namespace ProductionApp
         /// </summary>
         public void AddIngredientsInspectionRow(IngredientsInspectionRowItem item)
         {
-            var matchedytems = Database.GetCollection<IngredientsInspectionRowItem>().FindAll().ToList()
+            var matchedItems = Database.GetCollection<IngredientsInspectionRowItem>().FindAll().ToList()
                 .Where(t => t.DocumentID == item.DocumentID && t.IngredientID == item.IngredientID).ToList();
-            if (matchedytems.Count > 0)
+            if (matchedItems.Count > 0)
             {
-                foreach (var matchedItem in matchedytems)
+                foreach (var matchedItem in matchedItems)
                 {
                     Database.GetCollection<IngredientsInspectionRowItem>().Delete(matchedItem.Guid);
                 }

@@ -11,7 +11,7 @@ namespace ProductionApp
     public class ProductionDocumentItem : ProductionDocument, INotifyPropertyChanged
     {
         private string _groupName;
-        private string _itemNmae;
+        private string _itemName;
         private string _subTypeName;
         private string _employeeName;
         private bool _selected;
@@ -43,8 +43,8 @@ namespace ProductionApp
 
         public string ItemName
         {
-            get => _itemNmae;
-            set => SetProperty(ref _itemNmae, value);
+            get => _itemName;
+            set => SetProperty(ref _itemName, value);
         }
 
         public string SubTypeName

@@ -25,16 +25,16 @@ namespace ProductionApp
 
         public ContentPage RemovePage
         {
-            get => re;
+            get => removePage;
             internal set
             {
                 // PropertyChanged is raised only when the reference actually changes.
-                if (Object.Equals(re, value)) return;
-                re = value;
+                if (Object.Equals(removePage, value)) return;
+                removePage = value;
                 OnPropertyChanged(nameof(RemovePage));
             }
         }
-        ContentPage re;
+        ContentPage removePage;
 
 
 
@@ -97,7 +97,7 @@ namespace ProductionApp
             MessagingCenter.Subscribe<SyncPage>(this, "SyncFinished", async sender => await AfterSyncFinishedAsync() );
 
             // Подписка на выбор сотрудика для начала работы
-            MessagingCenter.Subscribe<SelectEmployeePage, Data.SelectEmployeeArg>(this, "EmploeeSelected", (sender, arg) =>
+            MessagingCenter.Subscribe<SelectEmployeePage, Data.SelectEmployeeArg>(this, "EmployeeSelected", (sender, arg) =>
             {
                 ProcessSelectEmployeeAndMoveToWork(arg);
             });

@@ -104,9 +104,9 @@ namespace ProductionApp
                     // The page is popped before the message is sent, so subscribers run after
                     // navigation has returned to the previous page.
                     await Navigation.PopAsync();
-                    // Subscribers must use this exact message key, spelling included, or they
-                    // never receive the selection.
-                    MessagingCenter.Send(this, "EmploeeSelected", new SelectEmployeeArg
+                    // Subscribers must use this exact message key, or they never receive the
+                    // selection.
+                    MessagingCenter.Send(this, "EmployeeSelected", new SelectEmployeeArg
                     {
                         DocumentItem = DocumentItem,
                         EmployeeID = selectedRow.ID,

@@ -30,7 +30,7 @@ namespace ProductionApp.Models
 
         #region Public Members
 
-        #region Prorgerties
+        #region Properties
         
         public LogItemStatus Status
         {

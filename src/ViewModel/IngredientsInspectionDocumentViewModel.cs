@@ -212,7 +212,7 @@ namespace ProductionApp.ViewModel
         }
 
 
-        public IngredientsInspectionRowItem Selectedtem
+        public IngredientsInspectionRowItem SelectedItem
         {
             get => _selectedItem;
             set
@@ -224,11 +224,11 @@ namespace ProductionApp.ViewModel
 
                 _selectedItem = value;
                 OnPropertyChanged(nameof(HasSelectedItem));
-                OnPropertyChanged(nameof(Selectedtem));
+                OnPropertyChanged(nameof(SelectedItem));
             }
         }
 
-        public bool HasSelectedItem => Selectedtem != null;
+        public bool HasSelectedItem => SelectedItem != null;
 
         public string LastSyncInfo
         {
@@ -311,7 +311,7 @@ namespace ProductionApp.ViewModel
                 // The selection is cleared because the row items are rebuilt below. The old
                 // selected object would no longer belong to the lists.
                 IngredientsInspectionRows.Clear();
-                Selectedtem = null;
+                SelectedItem = null;
                 var result = new List<IngredientsInspectionRow>();
                 // Both branches work on a copy. RemoveAll below then shrinks only the copy, and
                 // the cached raw list keeps every row, so switching the filter locally can bring
@@ -364,15 +364,15 @@ namespace ProductionApp.ViewModel
                     .GroupBy(x => x.IngredientGroupName)
                     .OrderBy(t => !t.Key.Contains("П/Ф")).ThenBy(t => t.Key).ToDictionary(x => x.Key, y => y.ToList());
 
-                foreach (var op in grouped.Keys)
+                foreach (var groupName in grouped.Keys)
                 {
-                    var ig = new IngredientGroupItem { Name = op };
-                    foreach (var ingredientsInspectionRow in grouped[op])
+                    var groupItem = new IngredientGroupItem { Name = groupName };
+                    foreach (var ingredientsInspectionRow in grouped[groupName])
                     {
-                        ig.Add(new IngredientsInspectionRowItem(ingredientsInspectionRow));
+                        groupItem.Add(new IngredientsInspectionRowItem(ingredientsInspectionRow));
                     }
 
-                    IngredientsInspectionGroups.Add(ig);
+                    IngredientsInspectionGroups.Add(groupItem);
                 }
 
                 result.ForEach(x => IngredientsInspectionRows.Add(new IngredientsInspectionRowItem(x)));
@@ -469,26 +469,26 @@ namespace ProductionApp.ViewModel
             FirstEdit = true;
             if (HasSelectedItem)
             {
-                Selectedtem.Selected = false;
+                SelectedItem.Selected = false;
                 if (ItemSaved)
                 {
                     ItemSaved = false;
                 }
                 else
                 {
-                    if (Selectedtem.QuantityFact != Selectedtem.PreviousQuantityFact)
+                    if (SelectedItem.QuantityFact != SelectedItem.PreviousQuantityFact)
                     {
                         SaveRow();
                     }
                 }
             }
 
-            Selectedtem = (IngredientsInspectionRowItem)item;
-            Selectedtem.Selected = true;
+            SelectedItem = (IngredientsInspectionRowItem)item;
+            SelectedItem.Selected = true;
             ItemSaved = false;
             // The quantity at selection time is the baseline that a later selection change
             // compares against.
-            SetSelectedItemPrevQuantity(Selectedtem.QuantityFact);
+            SetSelectedItemPrevQuantity(SelectedItem.QuantityFact);
         }
 
         public async Task CompleteInspection()
@@ -522,9 +522,9 @@ namespace ProductionApp.ViewModel
         public void SaveRow()
         {
             // The row is stored in the local database, and the background timer uploads it later.
-            App.Database.AddIngredientsInspectionRow(Selectedtem);
-            var item = Selectedtem;
-            Selectedtem = item;
+            App.Database.AddIngredientsInspectionRow(SelectedItem);
+            var item = SelectedItem;
+            SelectedItem = item;
             // This tells ChangeSelectedItem that the row was already saved, so leaving it does not
             // save it a second time.
             ItemSaved = true;
@@ -544,7 +544,7 @@ namespace ProductionApp.ViewModel
                 {
                     // A zero or empty value is replaced instead of being shifted, so typing 5 on 0
                     // gives 5, not 05.
-                    if (Selectedtem.QuantityFact == decimal.Zero || Selectedtem.QuantityFact == null)
+                    if (SelectedItem.QuantityFact == decimal.Zero || SelectedItem.QuantityFact == null)
                     {
                         SetSelectedItemQuantity(value);
                     }
@@ -552,7 +552,7 @@ namespace ProductionApp.ViewModel
                     {
                         // Digits are appended in base 10. For example, 12 followed by 3 gives 12 *
                         // 10 + 3 = 123.
-                        SetSelectedItemQuantity(Selectedtem.QuantityFact * multiplier + value);
+                        SetSelectedItemQuantity(SelectedItem.QuantityFact * multiplier + value);
                     }
                 }
             }
@@ -560,10 +560,10 @@ namespace ProductionApp.ViewModel
 
         public void SetSelectedItemQuantity(decimal? value)
         {
-            Selectedtem.QuantityFact = value;
+            SelectedItem.QuantityFact = value;
             // The edit is mirrored into the raw cache by IngredientID, so a local reload shows the
             // typed value. Only the first row with that ID is updated.
-            var row = ingredientsInspectionRowsRaw.FirstOrDefault(t => t.IngredientID == Selectedtem.IngredientID);
+            var row = ingredientsInspectionRowsRaw.FirstOrDefault(t => t.IngredientID == SelectedItem.IngredientID);
             if (row != null)
             {
                 row.QuantityFact = value;
@@ -579,8 +579,8 @@ namespace ProductionApp.ViewModel
 
         public void SetSelectedItemPrevQuantity(decimal? value)
         {
-            Selectedtem.PreviousQuantityFact = value;
-            var row = ingredientsInspectionRowsRaw.FirstOrDefault(t => t.IngredientID == Selectedtem.IngredientID);
+            SelectedItem.PreviousQuantityFact = value;
+            var row = ingredientsInspectionRowsRaw.FirstOrDefault(t => t.IngredientID == SelectedItem.IngredientID);
             if (row != null)
             {
                 row.PreviousQuantityFact = value;

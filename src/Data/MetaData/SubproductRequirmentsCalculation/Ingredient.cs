@@ -6,7 +6,7 @@ namespace ProductionApp.Data.MetaData.SubproductRequirmentsCalculation
 {
     public class Ingredient : INotifyPropertyChanged
     {
-        #region Prorgerties
+        #region Properties
 
         public long IngredientID { get; set; }
         public string IngredientName { get; set; }
