@@ -79,7 +79,7 @@ namespace ProductionApp
             Database.Rebuild();
         }
 
-        public List<ProductionDocumentItem> GetProductionDocumentItemsAsync(Guid? guid = null)
+        public List<ProductionDocumentItem> GetProductionDocumentItems(Guid? guid = null)
         {
             var documentItems = new List<ProductionDocumentItem>();
             documentItems.AddRange(GetProduction(guid));
@@ -204,7 +204,7 @@ namespace ProductionApp
             return Database.GetCollection<ProductionDocument>().FindAll().Count() > 0;
         }
 
-        public ProductionDocument GetProductionDocumentAsync(Guid guid)
+        public ProductionDocument GetProductionDocument(Guid guid)
         {
             return Database.GetCollection<ProductionDocument>().FindAll().Where(i => i.Guid == guid).FirstOrDefault();
         }
@@ -214,7 +214,7 @@ namespace ProductionApp
             return Database.GetCollection<MetaDataArticleGroup>().FindAll().ToList();
         }
 
-        public List<MetaDataArticle> GetArticlesAsync(long groupID)
+        public List<MetaDataArticle> GetArticles(long groupID)
         {
             return Database.GetCollection<MetaDataArticle>().FindAll().Where(x => x.GroupID == groupID).ToList();
         }
@@ -240,7 +240,7 @@ namespace ProductionApp
         /// <summary>
         /// Upserts one item at a time, so a failure partway leaves the earlier items written.
         /// </summary>
-        public void ReplicatorSaveItemsAsync<T>(List<T> items)
+        public void ReplicatorSaveItems<T>(List<T> items)
         {
             foreach (var item in items)
             {

@@ -209,7 +209,7 @@ namespace ProductionApp
             var guid = Guid.Parse((sender as Button).CommandParameter.ToString());
             // This expects exactly one item for the guid; Single throws if there are none or
             // several.
-            var doc = App.Database.GetProductionDocumentItemsAsync(guid).Single();
+            var doc = App.Database.GetProductionDocumentItems(guid).Single();
             await Navigation.PushAsync(new SelectEmployeePage() { DocumentItem = doc });
         }
 
@@ -217,7 +217,7 @@ namespace ProductionApp
         {
             var guid = Guid.Parse((sender as Button).CommandParameter.ToString());
 
-            var item = App.Database.GetProductionDocumentAsync(guid);
+            var item = App.Database.GetProductionDocument(guid);
             var cfg = new PromptConfig
             {
                 Message = "Количество готовой продукции",
@@ -272,7 +272,7 @@ namespace ProductionApp
 
         void ChangeQuantity(Guid guid, long change, bool output = false)
         {
-            var doc = App.Database.GetProductionDocumentAsync(guid);
+            var doc = App.Database.GetProductionDocument(guid);
             // A quantity is never allowed below 1. The check uses the value after the change, so 1
             // + (-1) = 0 is refused and nothing is saved. Both the queue quantity and the output
             // quantity follow this rule.

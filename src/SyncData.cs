@@ -57,7 +57,7 @@ namespace ProductionApp
                     {
                         document.ID = savedDocuments.FirstOrDefault(x => x.Guid == document.Guid)?.ID ?? document.ID;
                     }
-                    App.Database.ReplicatorSaveItemsAsync(documents);
+                    App.Database.ReplicatorSaveItems(documents);
                 }
                 logItem.Ended();
 
@@ -69,16 +69,16 @@ namespace ProductionApp
                     GetIngredients = true,
                     GetEmployees = true
                 });
-                App.Database.ReplicatorSaveItemsAsync(data.ArticleGroups ?? new List<ArticleGroup>());
-                App.Database.ReplicatorSaveItemsAsync(data.Articles ?? new List<Article>());
-                App.Database.ReplicatorSaveItemsAsync(data.Ingredients ?? new List<Ingredient>());
-                App.Database.ReplicatorSaveItemsAsync(data.Employees ?? new List<Employee>());
+                App.Database.ReplicatorSaveItems(data.ArticleGroups ?? new List<ArticleGroup>());
+                App.Database.ReplicatorSaveItems(data.Articles ?? new List<Article>());
+                App.Database.ReplicatorSaveItems(data.Ingredients ?? new List<Ingredient>());
+                App.Database.ReplicatorSaveItems(data.Employees ?? new List<Employee>());
                 App.Database.ResetCaches();
                 logItem.Ended();
 
                 logItem = StartStep(page, "Загрузка заданий");
                 var parameters = new Dictionary<string, object> { { "ProductionDate", DateTime.SpecifyKind(App.CurrentDate, DateTimeKind.Unspecified) } };
-                App.Database.ReplicatorSaveItemsAsync(await DataLoader.GetDataList<ProductionDocument>(GetDocumentsMethod, parameters));
+                App.Database.ReplicatorSaveItems(await DataLoader.GetDataList<ProductionDocument>(GetDocumentsMethod, parameters));
                 logItem.Ended();
 
                 settings.LastSync = syncTime;

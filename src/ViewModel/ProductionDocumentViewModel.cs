@@ -328,7 +328,7 @@ namespace ProductionApp.ViewModel
                 // Selection is cleared because the old items are no longer in either list.
                 SelectedInQueueItem = SelectedInWorkItem = null;
             
-                var documents = App.Database.GetProductionDocumentItemsAsync();
+                var documents = App.Database.GetProductionDocumentItems();
 
                 AddDocumentsToSources(documents);
 

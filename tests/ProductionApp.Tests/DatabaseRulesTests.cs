@@ -34,16 +34,16 @@ namespace ProductionApp.Tests
 
             App.Database.SaveProductionItem(document);
             App.Database.SaveProductionItem(document);
-            Assert.Equal(version + 2, App.Database.GetProductionDocumentAsync(document.Guid).Version);
+            Assert.Equal(version + 2, App.Database.GetProductionDocument(document.Guid).Version);
         }
 
         [Fact]
         public void GetProductionDocumentItems_NamesStatusesCookAndDateFilter()
         {
-            App.Database.ReplicatorSaveItemsAsync(new List<ArticleGroup> { new ArticleGroup { ID = 5, Name = "Супы" } });
-            App.Database.ReplicatorSaveItemsAsync(new List<Article> { new Article { ID = 10, Name = "Борщ", GroupID = 5 } });
-            App.Database.ReplicatorSaveItemsAsync(new List<Ingredient> { new Ingredient { ID = 20, Name = "Тесто" } });
-            App.Database.ReplicatorSaveItemsAsync(new List<Employee> { new Employee { ID = 7, ShortName = "Иванов И.", FullName = "Иванов Иван" } });
+            App.Database.ReplicatorSaveItems(new List<ArticleGroup> { new ArticleGroup { ID = 5, Name = "Супы" } });
+            App.Database.ReplicatorSaveItems(new List<Article> { new Article { ID = 10, Name = "Борщ", GroupID = 5 } });
+            App.Database.ReplicatorSaveItems(new List<Ingredient> { new Ingredient { ID = 20, Name = "Тесто" } });
+            App.Database.ReplicatorSaveItems(new List<Employee> { new Employee { ID = 7, ShortName = "Иванов И.", FullName = "Иванов Иван" } });
 
             var article = Document(10, 80193);
             article.CookID = 7;
@@ -54,7 +54,7 @@ namespace ProductionApp.Tests
             foreach (var document in new[] { article, subProduct, tomorrow })
                 App.Database.SaveProductionItem(document);
 
-            var items = App.Database.GetProductionDocumentItemsAsync();
+            var items = App.Database.GetProductionDocumentItems();
 
             Assert.Equal(2, items.Count);
             var articleItem = items.Single(x => x.Guid == article.Guid);
@@ -67,7 +67,7 @@ namespace ProductionApp.Tests
         [Fact]
         public void SaveItem_SetsSubtypeCodesForQueueWorkAndShowcase()
         {
-            long Saved(bool isSubProduct, bool toWork, bool showcase) => App.Database.GetProductionDocumentAsync(
+            long Saved(bool isSubProduct, bool toWork, bool showcase) => App.Database.GetProductionDocument(
                 ProductionDocumentViewModel.SaveItem(new ProductionDocumentItem(Document(1, 0, isSubProduct)), toWork, showcase)).SubTypeID;
 
             Assert.Equal(new long[] { 80192, 80193, 80194, 81362, 81363, 81364 }, new[]
@@ -76,7 +76,7 @@ namespace ProductionApp.Tests
                 Saved(true, false, false), Saved(true, true, false), Saved(true, false, true)
             });
 
-            var showcase = App.Database.GetProductionDocumentAsync(ProductionDocumentViewModel.SaveItem(new ProductionDocumentItem(Document(1, 0)), false, true));
+            var showcase = App.Database.GetProductionDocument(ProductionDocumentViewModel.SaveItem(new ProductionDocumentItem(Document(1, 0)), false, true));
             Assert.True(showcase.TakeFromShowcase);
             Assert.Equal(3, showcase.OutputQuantity);
             Assert.NotNull(showcase.EndTime);

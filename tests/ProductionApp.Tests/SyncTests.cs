@@ -36,7 +36,7 @@ namespace ProductionApp.Tests
 
             var sent = ui.Server.State.Documents.Single(x => x.Document.Guid == guid);
             Assert.Equal(1, sent.SalePointID);
-            Assert.Equal(sent.Document.ID, App.Database.GetProductionDocumentAsync(guid).ID);
+            Assert.Equal(sent.Document.ID, App.Database.GetProductionDocument(guid).ID);
             Assert.Contains("Солянка", ui.Screen);
         }
 
