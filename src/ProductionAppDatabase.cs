@@ -109,20 +109,19 @@ namespace ProductionApp
                         item.GroupName = "Субпродукты";
                     }
 
-                    // These codes match ProductionDocument.IngredientSubtypes; a code outside the
-                    // four leaves SubTypeName unset.
+                    // A code outside the four leaves SubTypeName unset.
                     switch (item.SubTypeID)
                     {
-                        case 81362:
+                        case (long)ProductionDocument.IngredientSubtypes.Queue:
                             item.SubTypeName = "В очереди";
                             break;
-                        case 81363:
+                        case (long)ProductionDocument.IngredientSubtypes.InWork:
                             item.SubTypeName = "В работе";
                             break;
-                        case 81364:
+                        case (long)ProductionDocument.IngredientSubtypes.Completed:
                             item.SubTypeName = "Завершено";
                             break;
-                        case 81365:
+                        case (long)ProductionDocument.IngredientSubtypes.Closed:
                             item.SubTypeName = "Закрыто";
                             break;
                     }
@@ -138,20 +137,18 @@ namespace ProductionApp
                         }
                     }
 
-                    // These codes match ProductionDocument.ArticleSubtypes; both enums must stay
-                    // in step with these cases.
                     switch (item.SubTypeID)
                     {
-                        case 80192:
+                        case (long)ProductionDocument.ArticleSubtypes.Queue:
                             item.SubTypeName = "В очереди";
                             break;
-                        case 80193:
+                        case (long)ProductionDocument.ArticleSubtypes.InWork:
                             item.SubTypeName = "В работе";
                             break;
-                        case 80194:
+                        case (long)ProductionDocument.ArticleSubtypes.Completed:
                             item.SubTypeName = "Завершено";
                             break;
-                        case 80195:
+                        case (long)ProductionDocument.ArticleSubtypes.Closed:
                             item.SubTypeName = "Закрыто";
                             break;
                     }

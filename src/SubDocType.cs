@@ -5,7 +5,7 @@ namespace ProductionApp
     /// </summary>
     public enum SubDocType : long
     {
-        SubProduct = 81364,
-        Other = 80194
+        SubProduct = ProductionDocument.IngredientSubtypes.Completed,
+        Other = ProductionDocument.ArticleSubtypes.Completed
     }
 }

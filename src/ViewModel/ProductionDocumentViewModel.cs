@@ -399,16 +399,16 @@ namespace ProductionApp.ViewModel
                 newDocument.OutputQuantity = newDocument.ProductionQuantity;
                 newDocument.TakeFromShowcase = true;
                 newDocument.StartTime = newDocument.EndTime = DateTime.Now;
-                newDocument.SubTypeID = documentItem.IsSubProduct ? 81364/*(81362 + 2)*/ : 80194/*(80192 + 2)*/;
+                newDocument.SubTypeID = documentItem.IsSubProduct ? (long)ProductionDocument.IngredientSubtypes.Completed : (long)ProductionDocument.ArticleSubtypes.Completed;
             }
             else if (toWork)
             {
                 newDocument.OutputQuantity = newDocument.ProductionQuantity;
                 newDocument.StartTime = DateTime.Now;
-                newDocument.SubTypeID = documentItem.IsSubProduct ? 81363/*(81362 + 1)*/ : 80193/*(80192 + 1)*/;
+                newDocument.SubTypeID = documentItem.IsSubProduct ? (long)ProductionDocument.IngredientSubtypes.InWork : (long)ProductionDocument.ArticleSubtypes.InWork;
             }
             else
-                newDocument.SubTypeID = documentItem.IsSubProduct ? 81362/*(81362 + 0)*/ : 80192;/*(80192 + 0)*/
+                newDocument.SubTypeID = documentItem.IsSubProduct ? (long)ProductionDocument.IngredientSubtypes.Queue : (long)ProductionDocument.ArticleSubtypes.Queue;
 
             // The JSON round trip builds a fresh ProductionDocument through its constructor from
             // the item's values before saving.
@@ -432,9 +432,9 @@ namespace ProductionApp.ViewModel
             newDocument.OutputQuantity = null;
             newDocument.StartTime = null;
             if (documentItem.IsSubProduct)
-                newDocument.SubTypeID = 81362;
+                newDocument.SubTypeID = (long)ProductionDocument.IngredientSubtypes.Queue;
             else
-                newDocument.SubTypeID = 80192;
+                newDocument.SubTypeID = (long)ProductionDocument.ArticleSubtypes.Queue;
 
             newDocument = JsonConvert.DeserializeObject<ProductionDocument>(JsonConvert.SerializeObject(newDocument));
             newDocument.UpdateDate = DateTime.Now;
