@@ -40,10 +40,9 @@ namespace ProductionApp
             {
                 foreach (var parameter in parameters)
                 {
-                    if (parameter.Value is DateTime)
+                    if (parameter.Value is DateTime dateParameter)
                     {
-                        var dateParameter = parameter.Value as DateTime?;
-                        body.Add(parameter.Key, dateParameter.Value.Kind == DateTimeKind.Unspecified ? dateParameter.Value.ToString("yyyy-MM-ddTHH\\:mm\\:ss") : dateParameter.Value.ToString("yyyy-MM-ddTHH\\:mm\\:ss.fffffffzzz"));
+                        body.Add(parameter.Key, dateParameter.Kind == DateTimeKind.Unspecified ? dateParameter.ToString("yyyy-MM-ddTHH\\:mm\\:ss") : dateParameter.ToString("yyyy-MM-ddTHH\\:mm\\:ss.fffffffzzz"));
                     }
                     else
                     {

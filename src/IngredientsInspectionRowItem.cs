@@ -31,10 +31,10 @@ namespace ProductionApp
 
         Guid guid;
         /// <summary>
-        /// The Guid hides the base member and is the LiteDB document key used by every delete.
+        /// The Guid is the LiteDB document key used by every delete.
         /// </summary>
         [BsonId]
-        public new Guid Guid
+        public Guid Guid
         {
             get => this.guid;
             set
@@ -49,7 +49,7 @@ namespace ProductionApp
         }
 
         DateTime ts;
-        public new DateTime TS
+        public DateTime TS
         {
             get => this.ts;
             set
@@ -64,7 +64,7 @@ namespace ProductionApp
         }
 
         bool processed;
-        public new bool Processed
+        public bool Processed
         {
             get => this.processed;
             set
@@ -117,7 +117,7 @@ namespace ProductionApp
                 // Zero stock or no fact skips the ratio, which avoids dividing by zero.
                 if (this.QuantityStock != 0M && this.QuantityFact.HasValue)
                 {
-                    if (Math.Abs(Math.Abs(this.QuantityStock - this.QuantityFact.Value)/this.QuantityStock) > Convert.ToDecimal (0.2))
+                    if (Math.Abs(Math.Abs(this.QuantityStock - this.QuantityFact.Value)/this.QuantityStock) > 0.2M)
                     {
                         return Color.FromHex("FFB3B3");
                     }

@@ -318,18 +318,14 @@ namespace ProductionApp.ViewModel
                 // rows back without a server call.
                 if (local)
                 {
-                    var array = new IngredientsInspectionRow[ingredientsInspectionRowsRaw.Count];
-                    ingredientsInspectionRowsRaw.CopyTo(array);
-                    result = array.ToList();
+                    result = ingredientsInspectionRowsRaw.ToList();
                 }
                 else
                 {
                     // Rows come from the server. A copy is kept as the raw cache for later local
                     // reloads.
                     result = await SyncData.GetIngredientsInspectionRows();
-                    var arr = new IngredientsInspectionRow[result.Count];
-                    result.CopyTo(arr);
-                    ingredientsInspectionRowsRaw = arr.ToList();
+                    ingredientsInspectionRowsRaw = result.ToList();
                 }
 
                 var itemsForRemove = new List<IngredientsInspectionRow>();
@@ -523,8 +519,6 @@ namespace ProductionApp.ViewModel
         {
             // The row is stored in the local database, and the background timer uploads it later.
             App.Database.AddIngredientsInspectionRow(SelectedItem);
-            var item = SelectedItem;
-            SelectedItem = item;
             // This tells ChangeSelectedItem that the row was already saved, so leaving it does not
             // save it a second time.
             ItemSaved = true;

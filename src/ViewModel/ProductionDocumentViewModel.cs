@@ -455,8 +455,8 @@ namespace ProductionApp.ViewModel
             if (oldItem != null)
                 oldItem.Selected = false;
 
-            if (item != null && item is ProductionDocumentItem)
-                (item as ProductionDocumentItem).Selected = true;
+            if (item is ProductionDocumentItem documentItem)
+                documentItem.Selected = true;
         }
 
         /// <summary>
