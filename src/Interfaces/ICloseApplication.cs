@@ -1,0 +1,7 @@
+namespace ProductionApp.Interfaces
+{
+	public interface ICloseApplication
+	{
+		void CloseApplication();
+	}
+}
