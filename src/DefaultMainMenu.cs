@@ -1,19 +1,5 @@
-using System;
-
 using System.Collections.Generic;
-
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 using Xamarin.Forms;
-using Xamarin.Essentials;
-
-
-using RestSharp;
-
-using Acr.UserDialogs;
-using MvvmHelpers;
-
-using Xamarin.Forms.Xaml;
 
 namespace ProductionApp
 {
