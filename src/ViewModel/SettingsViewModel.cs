@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using MvvmHelpers;
 using Newtonsoft.Json;
 using ProductionApp.Data.MetaData;
@@ -62,7 +61,7 @@ namespace ProductionApp.ViewModel
         /// </summary>
         internal void SaveSettings()
         {
-            File.WriteAllText(App.SettingsPath, JsonConvert.SerializeObject(this.Settings));
+            this.Settings.Save();
             App.Settings = null;
         }
 
