@@ -134,13 +134,13 @@ namespace ProductionServer
             foreach (var seed in state.SeedDocuments)
             {
                 var orderedBy = state.SalePoints.FirstOrDefault(x => x.ID == seed.OrderedBySalePointID);
-                var started = seed.SubTypeID != 80192 && seed.SubTypeID != 81362;
+                var started = !ProductionDocument.QueueSubtype.Contains(seed.SubTypeID);
                 var document = new ProductionDocument
                 {
                     ID = seed.ID,
                     Guid = new Guid($"00000000-0000-0000-0000-{seed.ID:D12}"),
                     ItemID = seed.ItemID,
-                    IsSubProduct = seed.SubTypeID >= 81362,
+                    IsSubProduct = seed.SubTypeID >= (long)ProductionDocument.IngredientSubtypes.Queue,
                     SubTypeID = seed.SubTypeID,
                     ProductionDate = DateTime.Today.AddDays(seed.Day),
                     Sorting = seed.Sorting,
@@ -315,7 +315,7 @@ namespace ProductionServer
             var documents = Documents
                 .Where(x => x.SalePointID == salePoint.ID && x.Document.ProductionDate.Date == date)
                 .Select(x => x.Document)
-                .Where(x => !x.IsSubProduct && (x.SubTypeID == 80192 || x.SubTypeID == 80193))
+                .Where(x => !x.IsSubProduct && (x.SubTypeID == (long)ProductionDocument.ArticleSubtypes.Queue || x.SubTypeID == (long)ProductionDocument.ArticleSubtypes.InWork))
                 .OrderBy(x => x.Sorting)
                 .ToList();
             var subproducts = new List<Requirements.Subproduct>();
@@ -338,7 +338,7 @@ namespace ProductionServer
                         ArticleName = Articles.FirstOrDefault(x => x.ID == document.ItemID)?.Name,
                         Qauntity = document.ProductionQuantity ?? document.Quantity,
                         QuantityUnitMeasuring = link.Quantity,
-                        IsInWork = document.SubTypeID == 80193,
+                        IsInWork = document.SubTypeID == (long)ProductionDocument.ArticleSubtypes.InWork,
                         Sorting = document.Sorting,
                         Priority = document.Priority,
                         OutsourceProduction = document.OutsourceProduction,
